@@ -43,13 +43,11 @@ namespace IPDU_Config_Tool
             Regex r;
             if (allowSpace)
             {
-                // Inside the brackets, "&-." is a range from '&' to '.', so it also admits
-                // characters such as quotes, parentheses, '*', '+' and ','.
-                r = new Regex(@"^[a-zA-Z0-9 !#$%&-.@_]*$");
+                r = new Regex(@"^[a-zA-Z0-9 !#$%&\-.@_]*$");
             }
             else
             {
-                r = new Regex(@"^[a-zA-Z0-9!#$%&-.@_]*$");
+                r = new Regex(@"^[a-zA-Z0-9!#$%&\-.@_]*$");
             }
 
             if (r.IsMatch(strIn))
@@ -96,11 +94,11 @@ namespace IPDU_Config_Tool
             Regex r;
             if (allowSpace)
             {
-                r = new Regex(@"^[a-zA-Z0-9 !#$%&-.@_]*$");
+                r = new Regex(@"^[a-zA-Z0-9 !#$%&\-.@_]*$");
             }
             else
             {
-                r = new Regex(@"^[a-zA-Z0-9!#$%&-.@_]*$");
+                r = new Regex(@"^[a-zA-Z0-9!#$%&\-.@_]*$");
             }
 
             if (r.IsMatch(strIn))
@@ -271,8 +269,8 @@ namespace IPDU_Config_Tool
                 return true;
             }
 
-            // Each of the four octets must parse as a byte; the first and last may not be the text
-            // "0", and none may be 255.
+            // Each of the four octets must parse as a byte; the first and last may not be 0, and
+            // none may be 255.
             string[] octets = ipString.Split('.');
             if (octets.Length != 4)
             {
@@ -285,7 +283,7 @@ namespace IPDU_Config_Tool
                 // Address cannot be 0.*.*.* or *.*.*.0
                 if (studex == 0 || studex == 3)
                 {
-                    if (astr == "0")
+                    if (byte.TryParse(astr, out byte octet) && octet == 0)
                     {
                         return false;
                     }

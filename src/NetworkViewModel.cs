@@ -678,7 +678,7 @@ namespace IPDU_Config_Tool
                 if (!FieldValidation.HostnameInput(Hostname, 1, out minLength, 16, out maxLength, "Hostname", out string fieldValidationOutput, false, false))
                 {
                     b = false;
-                    vmd.Log.Insert(0, new LogEntry(fieldValidationOutput + "Hostname must be (1)Between " + minLength + " and " + maxLength + " characters (2)Only contain alphanumeric and -", "Red"));
+                    vmd.Log.Insert(0, new LogEntry(fieldValidationOutput + " must be (1)Between " + minLength + " and " + maxLength + " characters (2)Only contain alphanumeric and -", "Red"));
                 }
 
                 // Slots in order: 0 IP, 1 mask, 2 gateway, 3 primary DNS, 4 secondary DNS;

@@ -78,6 +78,8 @@ namespace IPDU_Config_Tool
             Snmpv3Button = new RelayCommand(Snmpv3ButtonExecute, Snmpv3ButtonCanExecute);
             TrapsDisabledButton = new RelayCommand(TrapsDisabledButtonExecute, TrapsDisabledButtonCanExecute);
             TrapsEnabledButton = new RelayCommand(TrapsEnabledButtonExecute, TrapsEnabledButtonCanExecute);
+            TrapV1Button = new RelayCommand(TrapV1ButtonExecute, TrapV1ButtonCanExecute);
+            TrapV2Button = new RelayCommand(TrapV2ButtonExecute, TrapV2ButtonCanExecute);
             AuthNoneButton = new RelayCommand(AuthNoneButtonExecute, AuthNoneButtonCanExecute);
             AuthMD5Button = new RelayCommand(AuthMD5ButtonExecute, AuthMD5ButtonCanExecute);
             AuthSHAButton = new RelayCommand(AuthSHAButtonExecute, AuthSHAButtonCanExecute);
