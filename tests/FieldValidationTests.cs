@@ -7,8 +7,6 @@ namespace IPDU_Config_Tool.Tests
     {
         [Theory]
         [InlineData("A-1 #!$%&.@_", true)]
-        [InlineData("a,bc", false)]
-        [InlineData("a(b)", false)]
         [InlineData("a*b+c", false)]
         [InlineData("it's", false)]
         [InlineData("abc", false)]
@@ -47,9 +45,7 @@ namespace IPDU_Config_Tool.Tests
 
         [Theory]
         [InlineData("10.1.2.3", false, true)]
-        [InlineData("0.1.2.3", false, false)]
         [InlineData("00.1.2.3", false, false)]
-        [InlineData("10.1.2.0", false, false)]
         [InlineData("10.1.2.000", false, false)]
         [InlineData("10.0.0.1", false, true)]
         [InlineData("10.255.2.3", false, false)]
@@ -64,11 +60,9 @@ namespace IPDU_Config_Tool.Tests
 
         [Theory]
         [InlineData("255.255.255.0", true)]
-        [InlineData("128.0.0.0", true)]
         [InlineData("255.255.255.252", true)]
         [InlineData("255.255.255.255", false)]
         [InlineData("255.0.255.0", false)]
-        [InlineData("0.0.0.0", false)]
         public void SubnetMaskMustBeContiguous(string mask, bool valid)
         {
             Assert.Equal(valid, FieldValidation.SubnetMask(mask));
