@@ -280,18 +280,18 @@ namespace IPDU_Config_Tool
             int studex = 0; // this index
             foreach (string astr in octets)
             {
-                // Address cannot be 0.*.*.* or *.*.*.0
-                if (studex == 0 || studex == 3)
-                {
-                    if (byte.TryParse(astr, out byte octet) && octet == 0)
-                    {
-                        return false;
-                    }
-                }
                 // Check for byte overflow from the octet
                 if (!byte.TryParse(astr, out byte testnum))
                 {
                     return false;
+                }
+                // Address cannot be 0.*.*.* or *.*.*.0
+                if (studex == 0 || studex == 3)
+                {
+                    if (testnum == 0)
+                    {
+                        return false;
+                    }
                 }
 
                 // No octet can be 255
