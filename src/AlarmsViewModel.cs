@@ -802,7 +802,7 @@ namespace IPDU_Config_Tool
             }
             // Set after the UI state change so the command gate matches the visible button state.
             submitButtonCanExecute = b;
-            AlarmsUpdateButton.CanExecute(null);
+            AlarmsUpdateButton.RaiseCanExecuteChanged();
         }
 
         /// <summary>

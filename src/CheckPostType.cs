@@ -7,6 +7,7 @@ namespace IPDU_Config_Tool
     {
         AlarmUpdateStatus,
         ExtAlarmUpdateStatus,
+        DateTimeUpdateStatus,
         FirmwareUpdateStatus,
         CommString
     }

@@ -376,7 +376,7 @@ namespace IPDU_Config_Tool
                 if(ipAndStatus[1].Contains("Success"))
                 {
                     // Check the POST was applied
-                    string   recordsFound = await vmd.httpController.DownloadCheckPage(asciicreds, ipAndStatus[0], CheckPostType.ExtAlarmUpdateStatus);
+                    string   recordsFound = await vmd.httpController.DownloadCheckPage(asciicreds, ipAndStatus[0], CheckPostType.DateTimeUpdateStatus);
                     // A successful POST is followed by a read-back of the check page, and a result
                     // containing "Error" is reported as a failure for that IP.
                     if(recordsFound.Contains("Error"))

@@ -401,7 +401,7 @@ namespace IPDU_Config_Tool
             // Set last, after the bar is started or stopped, so the command's CanExecute reports
             // the new state.
             submitButtonCanExecute = b;
-            ExAlarmsUpdateButton.CanExecute(null);
+            ExAlarmsUpdateButton.RaiseCanExecuteChanged();
         }
 
         /// <summary>

@@ -107,10 +107,10 @@ namespace IPDU_Config_Tool
                     if (firmwareFileLength <= 32768 || firmwareFileLength > 1114112)
                         status = 2;
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    // Only IOException is caught here. Status 1 and status 2 both lead to the same
-                    // "Invalid firmware" path below.
+                    // A file that can't be read, or may not be, is status 1. Status 1 and status 2
+                    // both lead to the same "Invalid firmware" path below.
                     status = 1;
                 }
 

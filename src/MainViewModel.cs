@@ -588,7 +588,7 @@ namespace IPDU_Config_Tool
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
             }
             submitButtonCanExecute = b;
-            ScanInputRangeUpdateButton.CanExecute(null);
+            ScanInputRangeUpdateButton.RaiseCanExecuteChanged();
         }
 
         /// <summary>

@@ -659,7 +659,7 @@ namespace IPDU_Config_Tool
                 NetworkUpdateInProgress = false;
             }
             networkSubmitButtonCanExecute = b;
-            NetworkUpdateButton.CanExecute(null);
+            NetworkUpdateButton.RaiseCanExecuteChanged();
         }
 
         public async void SubmitButtonExecute(object obj)

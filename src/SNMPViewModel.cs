@@ -1043,7 +1043,7 @@ namespace IPDU_Config_Tool
             // The flag is stored last, so SubmitButtonCanExecute reports the new state once the
             // progress task has been started or stopped.
             snmpSubmitButtonCanExecute = b;
-            SNMPUpdateButton.CanExecute(null);
+            SNMPUpdateButton.RaiseCanExecuteChanged();
         }
 
         CancellationTokenSource cts;
@@ -1114,7 +1114,7 @@ namespace IPDU_Config_Tool
                         // log message that also lists an empty value as allowed.
                         if (validate == false) { isHostnameError = true; isHostname = true; }
                     }
-                    if (validate) validate = FieldValidation.TextInput(TrapCommunityString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Traps Community String", ref messageBoxText, false, false);
+                    if (validate) { isHostname = false; validate = FieldValidation.TextInput(TrapCommunityString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Traps Community String", ref messageBoxText, false, false); }
                     if (validate)
                     {
                         // IntTextInput takes the text by ref and may rewrite it. The result is

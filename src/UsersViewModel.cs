@@ -292,7 +292,7 @@ namespace IPDU_Config_Tool
             // Update private bool value
             usersSubmitButtonCanExecute = b;
 
-            UsersUpdateButton.CanExecute(null);
+            UsersUpdateButton.RaiseCanExecuteChanged();
         }
 
         // Handles data validation and setting user details on EWS PDU's

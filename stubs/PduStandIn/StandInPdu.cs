@@ -114,7 +114,9 @@ namespace PduStandIn
                     case "AlarmUpdateStatus":
                         return alarms;
                     case "ExtAlarmUpdateStatus":
-                        return extAlarms + dateTime;
+                        return extAlarms;
+                    case "DateTimeUpdateStatus":
+                        return dateTime;
                     case "CommString":
                         return commString;
                     case "FirmwareUpdateStatus":
