@@ -836,7 +836,7 @@ namespace IPDU_Config_Tool
                 float c_MinValue = 0;
                 float c_MaxValue = 400;
                 // Filled by the validator with the display name of the field that failed.
-                string errorFielName = "";
+                string errorFieldName = "";
                 string tempString = "";
                 string measureableDescription = "";
 
@@ -844,12 +844,12 @@ namespace IPDU_Config_Tool
                 if (validInput)
                 {
                     // Descriptions allow 0 to 64 characters, so an empty description is accepted.
-                    validInput = FieldValidation.TextInput(DescriptionA, 0, 64, "Description A", ref errorFielName, true, true);
+                    validInput = FieldValidation.TextInput(DescriptionA, 0, 64, "Description A", ref errorFieldName, true, true);
                     if (validInput == false) { setEmpty = true; }
                 }
                 if (validInput)
                 {
-                    validInput = FieldValidation.TextInput(DescriptionB, 0, 64, "Description B", ref errorFielName, true, true);
+                    validInput = FieldValidation.TextInput(DescriptionB, 0, 64, "Description B", ref errorFieldName, true, true);
                     if (validInput == false) { setEmpty = true; }
                 }
 
@@ -861,7 +861,7 @@ namespace IPDU_Config_Tool
                     if (validInput)
                     {
                         // Breaker/fuse currents must be between 0 and 400, or empty.
-                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed A Circuit Breaker / Fuse " + (i + 1).ToString() + " Low Current", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed A Circuit Breaker / Fuse " + (i + 1).ToString() + " Low Current", ref errorFieldName, true);
                         // Written back because the validator may rewrite the text it is given by
                         // ref.
                         CbfLowA[i] = tempString;
@@ -869,33 +869,33 @@ namespace IPDU_Config_Tool
                     tempString = CbfHighA[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed A Circuit Breaker / Fuse " + (i + 1).ToString() + " High Current", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed A Circuit Breaker / Fuse " + (i + 1).ToString() + " High Current", ref errorFieldName, true);
                         CbfHighA[i] = tempString;
                     }
 
                     tempString = CbfLowB[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed B Circuit Breaker / Fuse " + (i + 1).ToString() + " Low Current", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed B Circuit Breaker / Fuse " + (i + 1).ToString() + " Low Current", ref errorFieldName, true);
                         CbfLowB[i] = tempString;
 
                     }
                     tempString = CbfHighB[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed B Circuit Breaker / Fuse " + (i + 1).ToString() + " High Current", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, 0, ref c_MinValue, 400, ref c_MaxValue, "Feed B Circuit Breaker / Fuse " + (i + 1).ToString() + " High Current", ref errorFieldName, true);
                         CbfHighB[i] = tempString;
 
                     }
 
                     if (validInput)
                     {
-                        validInput = FieldValidation.TextInput(CbfDescA[i], 0, 64, "Feed A CB/FS " + ((i + 1).ToString()) + " Desc", ref errorFielName, true, true);
+                        validInput = FieldValidation.TextInput(CbfDescA[i], 0, 64, "Feed A CB/FS " + ((i + 1).ToString()) + " Desc", ref errorFieldName, true, true);
                         if (validInput == false) { setEmpty = true; }
                     }
                     if (validInput)
                     {
-                        validInput = FieldValidation.TextInput(CbfDescB[i], 0, 64, "Feed B CB/FS " + ((i + 1).ToString()) + " Desc", ref errorFielName, true, true);
+                        validInput = FieldValidation.TextInput(CbfDescB[i], 0, 64, "Feed B CB/FS " + ((i + 1).ToString()) + " Desc", ref errorFieldName, true, true);
                         if (validInput == false) { setEmpty = true; }
                     }
                 }
@@ -933,26 +933,26 @@ namespace IPDU_Config_Tool
                     tempString = VctLowA[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed A " + measureableDescription + " Low", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed A " + measureableDescription + " Low", ref errorFieldName, true);
                         VctLowA[i] = tempString;
                     }
                     tempString = VctHighA[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed A " + measureableDescription + " High", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed A " + measureableDescription + " High", ref errorFieldName, true);
                         VctHighA[i] = tempString;
                     }
 
                     tempString = VctLowB[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed B " + measureableDescription + " Low", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed B " + measureableDescription + " Low", ref errorFieldName, true);
                         VctLowB[i] = tempString;
                     }
                     tempString = VctHighB[i];
                     if (validInput)
                     {
-                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed B " + measureableDescription + " High", ref errorFielName, true);
+                        validInput = FieldValidation.FloatTextInput(ref tempString, v_MinValue, ref c_MinValue, v_MaxValue, ref c_MaxValue, "Feed B " + measureableDescription + " High", ref errorFieldName, true);
                         VctHighB[i] = tempString;
                     }
 
@@ -960,12 +960,12 @@ namespace IPDU_Config_Tool
                     {
                         // The field name for sensor descriptions comes from the helper for index
                         // i, not from measureableDescription.
-                        validInput = FieldValidation.TextInput(VctDescA[i], 0, 64, "Feed A " + Helpers.GetVCTTSensorNameFromIndex(i) + " Desc", ref errorFielName, true, true);
+                        validInput = FieldValidation.TextInput(VctDescA[i], 0, 64, "Feed A " + Helpers.GetVCTTSensorNameFromIndex(i) + " Desc", ref errorFieldName, true, true);
                         if (validInput == false) { setEmpty = true; }
                     }
                     if (validInput)
                     {
-                        validInput = FieldValidation.TextInput(VctDescB[i], 0, 64, "Feed B " + Helpers.GetVCTTSensorNameFromIndex(i) + " Desc", ref errorFielName, true, true);
+                        validInput = FieldValidation.TextInput(VctDescB[i], 0, 64, "Feed B " + Helpers.GetVCTTSensorNameFromIndex(i) + " Desc", ref errorFieldName, true, true);
                         if (validInput == false) { setEmpty = true; }
                     }
                 }
@@ -977,13 +977,13 @@ namespace IPDU_Config_Tool
                     // numeric range.
                     if (setEmpty)
                     {
-                        vmd.Log.Insert(0, new LogEntry(errorFielName + " must be (1)Less than 64 characters (2)Only contain alphanumeric and !#$%&-.@_ (3)Empty", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Less than 64 characters (2)Only contain alphanumeric and !#$%&-.@_ (3)Empty", "Red"));
                     }
                     else
                     {
                         // The bounds shown come from c_MinValue and c_MaxValue as left by the last
                         // float check.
-                        vmd.Log.Insert(0, new LogEntry(errorFielName + " must be (1)Between " + c_MinValue.ToString() + " and " + c_MaxValue.ToString() + " or (2)Empty", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Between " + c_MinValue.ToString() + " and " + c_MaxValue.ToString() + " or (2)Empty", "Red"));
                     }
                 }
                 else

@@ -280,15 +280,15 @@ namespace IPDU_Config_Tool
             }
             else
             {
-                int                 startPos;
-                int                 inputLength;
+                int                 minLength;
+                int                 maxLength;
                 string              errorInputType;
                 // If inputs are invalid
-                if (!FieldValidation.ServerNameOrIP(PrimarySntpServer, 1, out startPos, 64, out inputLength, "Primary", out errorInputType, true, true))
+                if (!FieldValidation.ServerNameOrIP(PrimarySntpServer, 1, out minLength, 64, out maxLength, "Primary", out errorInputType, true, true))
                 {
                     vmd.Log.Insert(0, new LogEntry($"Invalid {errorInputType} SNTP Server", "Red"));
                 }
-                else if (!FieldValidation.ServerNameOrIP(SecondarySntpServer, 1, out startPos, 64, out inputLength, "Secondary", out errorInputType, true, true))
+                else if (!FieldValidation.ServerNameOrIP(SecondarySntpServer, 1, out minLength, 64, out maxLength, "Secondary", out errorInputType, true, true))
                 {
                     // The field label is fixed in this message, unlike the primary branch, which
                     // uses errorInputType.
@@ -376,10 +376,10 @@ namespace IPDU_Config_Tool
                 if(ipAndStatus[1].Contains("Success"))
                 {
                     // Check the POST was applied
-                    string   recordsFound = await vmd.httpController.DownloadCheckPage(asciicreds, ipAndStatus[0], CheckPostType.DateTimeUpdateStatus);
+                    string   checkResult = await vmd.httpController.DownloadCheckPage(asciicreds, ipAndStatus[0], CheckPostType.DateTimeUpdateStatus);
                     // A successful POST is followed by a read-back of the check page, and a result
                     // containing "Error" is reported as a failure for that IP.
-                    if(recordsFound.Contains("Error"))
+                    if(checkResult.Contains("Error"))
                     {
                         vmd.Log.Insert(0, new LogEntry($"Failed to check date and time settings on EWS with IP : {ipAndStatus[0]}", "Red"));
                     }

@@ -209,9 +209,9 @@ namespace IPDU_Config_Tool
         /// </summary>
         public void RemoveDeviceExecute(object obj)
         {
-            RemoveDeviceEventArgs rebs = new RemoveDeviceEventArgs();
-            rebs.IpAddress = IpAddress;
-            OnRemoveDevice(rebs);
+            RemoveDeviceEventArgs args = new RemoveDeviceEventArgs();
+            args.IpAddress = IpAddress;
+            OnRemoveDevice(args);
         }
 
         public event EventHandler<RemoveDeviceEventArgs> RemoveDeviceEvent;

@@ -357,8 +357,8 @@ namespace IPDU_Config_Tool
                         for (int i = 0; i < ProgBarMaxTimeInSecs * 20; i++)
                         {
                             Thread.Sleep(50);
-                            float t = (float)i / (float)(ProgBarMaxTimeInSecs * 20);
-                            ProgBarVal = (int)(t * 100);
+                            float progress = (float)i / (float)(ProgBarMaxTimeInSecs * 20);
+                            ProgBarVal = (int)(progress * 100);
 
                             // Polled once per tick, so a cancel takes effect within about 50 ms;
                             // the catch below swallows it, so the task ends as completed rather
@@ -426,8 +426,8 @@ namespace IPDU_Config_Tool
                 float maxVal = 400;
                 float min = 0;
                 float max = 400;
-                string outResult = "";
-                string rot = "";
+                string errorFieldName = "";
+                string sensorName = "";
                 string entry = "";
 
                 // Slots 0..3 are Temp1, Humidity1, Temp2, Humidity2; temperature limits are
@@ -435,17 +435,17 @@ namespace IPDU_Config_Tool
                 for (int i = 0; i < 4; i++)
                 {
                     // Set correct limits for Temp and Humidity sensors
-                    if (i == 0) { rot = "Temp1"; min = -20; max = 200; }
-                    else if (i == 1) { rot = "Humidity1"; min = 0; max = 100; }
-                    else if (i == 2) { rot = "Temp2"; min = -20; max = 200; }
-                    else if (i == 3) { rot = "Humidity2"; min = 0; max = 100; }
+                    if (i == 0) { sensorName = "Temp1"; min = -20; max = 200; }
+                    else if (i == 1) { sensorName = "Humidity1"; min = 0; max = 100; }
+                    else if (i == 2) { sensorName = "Temp2"; min = -20; max = 200; }
+                    else if (i == 3) { sensorName = "Humidity2"; min = 0; max = 100; }
 
                     // Input validation
                     entry = ThsLow[i];
                     // entry is passed by ref and written back, so the validator's reformatted text
                     // replaces what the user typed. minVal and maxVal are passed by ref and then
                     // used in the error message below.
-                    validResult = FieldValidation.FloatTextInput(ref entry, min, ref minVal, max, ref maxVal, rot + " Low", ref outResult, true);
+                    validResult = FieldValidation.FloatTextInput(ref entry, min, ref minVal, max, ref maxVal, sensorName + " Low", ref errorFieldName, true);
                     if (!validResult)
                     {
                         // Stops at the first bad field, so only one error is logged per submit.
@@ -454,7 +454,7 @@ namespace IPDU_Config_Tool
                     ThsLow[i] = entry;
 
                     entry = ThsHigh[i];
-                    validResult = FieldValidation.FloatTextInput(ref entry, min, ref minVal, max, ref maxVal, rot + " High", ref outResult, true);
+                    validResult = FieldValidation.FloatTextInput(ref entry, min, ref minVal, max, ref maxVal, sensorName + " High", ref errorFieldName, true);
                     if (!validResult)
                     {
                         break;
@@ -463,23 +463,23 @@ namespace IPDU_Config_Tool
 
                     if (validResult)
                     {
-                        validResult = FieldValidation.TextInput(InsDesc[i], 0, 64, "IN" + (i + 1) + " Desc", ref outResult, true, true);
+                        validResult = FieldValidation.TextInput(InsDesc[i], 0, 64, "IN" + (i + 1) + " Desc", ref errorFieldName, true, true);
                         // nameResult picks which error text is logged below: the description rules
                         // or the numeric range.
                         if (!validResult) { nameResult = true; break; }
                     }
                     if (validResult)
                     {
-                        validResult = FieldValidation.TextInput(ThsDesc[i], 0, 64, Helpers.GetTHSensorNameFromIndex(i) + " Desc", ref outResult, true, true);
+                        validResult = FieldValidation.TextInput(ThsDesc[i], 0, 64, Helpers.GetTHSensorNameFromIndex(i) + " Desc", ref errorFieldName, true, true);
                         if (!validResult) { nameResult = true; break; }
                     }
                 }
                 if (!validResult)
                 {
                     if (nameResult)
-                        vmd.Log.Insert(0, new LogEntry(outResult + " must be (1)Less than 64 characters (2)Only contain alphanumeric and !#$%&-.@_ (3)Empty", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Less than 64 characters (2)Only contain alphanumeric and !#$%&-.@_ (3)Empty", "Red"));
                     else
-                        vmd.Log.Insert(0, new LogEntry(outResult + " must be (1)Between " + minVal.ToString() + " and " + maxVal.ToString() + " or (2)Empty", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Between " + minVal.ToString() + " and " + maxVal.ToString() + " or (2)Empty", "Red"));
                     RaiseSubmitButtonCanExecute(true);
                     return;
                 }

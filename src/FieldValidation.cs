@@ -277,30 +277,30 @@ namespace IPDU_Config_Tool
                 return false;
             }
 
-            int studex = 0; // this index
-            foreach (string astr in octets)
+            int octetIndex = 0;
+            foreach (string octet in octets)
             {
                 // Check for byte overflow from the octet
-                if (!byte.TryParse(astr, out byte testnum))
+                if (!byte.TryParse(octet, out byte octetValue))
                 {
                     return false;
                 }
                 // Address cannot be 0.*.*.* or *.*.*.0
-                if (studex == 0 || studex == 3)
+                if (octetIndex == 0 || octetIndex == 3)
                 {
-                    if (testnum == 0)
+                    if (octetValue == 0)
                     {
                         return false;
                     }
                 }
 
                 // No octet can be 255
-                if (testnum == 255)
+                if (octetValue == 255)
                 {
                     return false;
                 }
 
-                studex++;
+                octetIndex++;
             }
 
             return true;

@@ -390,13 +390,13 @@ namespace IPDU_Config_Tool
                 if (runningUploads.Count >= maxConc)
                 {
                     // One slot freed up once an in-flight post completes.
-                    Task<string[]> done1 = await Task.WhenAny(runningUploads);
-                    runningUploads.Remove(done1);
+                    Task<string[]> finishedUpload = await Task.WhenAny(runningUploads);
+                    runningUploads.Remove(finishedUpload);
 
-                    string[] t = null;
+                    string[] uploadResult = null;
                     try
                     {
-                        t = await done1;
+                        uploadResult = await finishedUpload;
                     }
                     catch (Exception ex)
                     {
@@ -404,22 +404,22 @@ namespace IPDU_Config_Tool
                         vmd.Log.Insert(0, new LogEntry("Upload task failed: " + ex.Message, "Red"));
                     }
 
-                    if (t != null)
+                    if (uploadResult != null)
                     {
-                        // t[1] can be null when SplitAndPost ends without setting a status. Every
-                        // path shown that returns a result sets index 1, except a firmware array
-                        // of length zero.
-                        if (t[1].Contains("Success"))
+                        // uploadResult[1] can be null when SplitAndPost ends without setting a
+                        // status. Every path shown that returns a result sets index 1, except a
+                        // firmware array of length zero.
+                        if (uploadResult[1].Contains("Success"))
                         {
-                            vmd.Log.Insert(0, new LogEntry("Uploaded firmware to EWS at IP : " + t[0] + ". Please wait 2 mins while firmware is applying", "Black"));
+                            vmd.Log.Insert(0, new LogEntry("Uploaded firmware to EWS at IP : " + uploadResult[0] + ". Please wait 2 mins while firmware is applying", "Black"));
                             // Only successful uploads are queued for a status check. A failed
                             // upload counts as a failure right away and is never checked.
-                            pendingChecks.Enqueue(t[0]);
+                            pendingChecks.Enqueue(uploadResult[0]);
                         }
                         else
                         {
                             failCount++;
-                            vmd.Log.Insert(0, new LogEntry(t[1] + " at IP : " + t[0], "Red"));
+                            vmd.Log.Insert(0, new LogEntry(uploadResult[1] + " at IP : " + uploadResult[0], "Red"));
                         }
                     }
 
@@ -435,13 +435,13 @@ namespace IPDU_Config_Tool
             // Drain remaining uploads while continuing to start checks as upload results arrive.
             while (runningUploads.Count > 0)
             {
-                Task<string[]> done1 = await Task.WhenAny(runningUploads);
-                runningUploads.Remove(done1);
+                Task<string[]> finishedUpload = await Task.WhenAny(runningUploads);
+                runningUploads.Remove(finishedUpload);
 
-                string[] t = null;
+                string[] uploadResult = null;
                 try
                 {
-                    t = await done1;
+                    uploadResult = await finishedUpload;
                 }
                 catch (Exception ex)
                 {
@@ -449,17 +449,17 @@ namespace IPDU_Config_Tool
                     vmd.Log.Insert(0, new LogEntry("Upload task failed: " + ex.Message, "Red"));
                 }
 
-                if (t != null)
+                if (uploadResult != null)
                 {
-                    if (t[1].Contains("Success"))
+                    if (uploadResult[1].Contains("Success"))
                     {
-                        vmd.Log.Insert(0, new LogEntry("Uploaded firmware to EWS at IP : " + t[0] + ". Please wait 2 mins while firmware is applying", "Black"));
-                        pendingChecks.Enqueue(t[0]);
+                        vmd.Log.Insert(0, new LogEntry("Uploaded firmware to EWS at IP : " + uploadResult[0] + ". Please wait 2 mins while firmware is applying", "Black"));
+                        pendingChecks.Enqueue(uploadResult[0]);
                     }
                     else
                     {
                         failCount++;
-                        vmd.Log.Insert(0, new LogEntry(t[1] + " at IP : " + t[0], "Red"));
+                        vmd.Log.Insert(0, new LogEntry(uploadResult[1] + " at IP : " + uploadResult[0], "Red"));
                     }
                 }
 
@@ -475,13 +475,13 @@ namespace IPDU_Config_Tool
             {
                 // Results are handled in completion order, so log entries and the rescan follow
                 // whichever device answers first, not the order the devices were selected in.
-                Task<string[]> done2 = await Task.WhenAny(runningChecks);
-                runningChecks.Remove(done2);
+                Task<string[]> finishedCheck = await Task.WhenAny(runningChecks);
+                runningChecks.Remove(finishedCheck);
 
                 string[] ipAndStatus = null;
                 try
                 {
-                    ipAndStatus = await done2;
+                    ipAndStatus = await finishedCheck;
                 }
                 catch (Exception ex)
                 {

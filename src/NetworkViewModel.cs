@@ -669,7 +669,7 @@ namespace IPDU_Config_Tool
             List<Device> checkedDevices = vmd.DeviceList.ToList().Where(i => i.IsChecked).ToList();
             if (checkedDevices.Count() == 1)
             {
-                bool b = true;
+                bool validInput = true;
                 
                 // Field Validation
                 int minLength, maxLength;
@@ -677,101 +677,101 @@ namespace IPDU_Config_Tool
                 // requests alike.
                 if (!FieldValidation.HostnameInput(Hostname, 1, out minLength, 16, out maxLength, "Hostname", out string fieldValidationOutput, false, false))
                 {
-                    b = false;
+                    validInput = false;
                     vmd.Log.Insert(0, new LogEntry(fieldValidationOutput + " must be (1)Between " + minLength + " and " + maxLength + " characters (2)Only contain alphanumeric and -", "Red"));
                 }
 
                 // Slots in order: 0 IP, 1 mask, 2 gateway, 3 primary DNS, 4 secondary DNS;
                 // SetStatic relies on this order. In DHCP mode they stay null and are not sent.
-                string[] sArr = new string[5];
-                if (b && !DhcpIsChecked)
+                string[] addresses = new string[5];
+                if (validInput && !DhcpIsChecked)
                 {
                     // IP
                     if ((string.IsNullOrEmpty(IP1)) && (string.IsNullOrEmpty(IP2)) && (string.IsNullOrEmpty(IP3)) && (string.IsNullOrEmpty(IP4))) {
-                        sArr[0] = "0.0.0.0";
+                        addresses[0] = "0.0.0.0";
                     }
                     else
                     {
-                        sArr[0] = IP1 + "." + IP2 + "." + IP3 + "." + IP4;
+                        addresses[0] = IP1 + "." + IP2 + "." + IP3 + "." + IP4;
                     }
 
                     // Subnet Mask
                     if ((string.IsNullOrEmpty(SM1)) && (string.IsNullOrEmpty(SM2)) && (string.IsNullOrEmpty(SM3)) && (string.IsNullOrEmpty(SM4)))
                     {
-                        sArr[1] = "0.0.0.0";
+                        addresses[1] = "0.0.0.0";
                     }
                     else
                     {
-                        sArr[1] = SM1 + "." + SM2 + "." + SM3 + "." + SM4;
+                        addresses[1] = SM1 + "." + SM2 + "." + SM3 + "." + SM4;
                     }
 
                     // Default Gateway
                     if ((string.IsNullOrEmpty(DG1)) && (string.IsNullOrEmpty(DG2)) && (string.IsNullOrEmpty(DG3)) && (string.IsNullOrEmpty(DG4)))
                     {
-                        sArr[2] = "0.0.0.0";
+                        addresses[2] = "0.0.0.0";
                     }
                     else
                     {
-                        sArr[2] = DG1 + "." + DG2 + "." + DG3 + "." + DG4;
+                        addresses[2] = DG1 + "." + DG2 + "." + DG3 + "." + DG4;
                     }
 
                     // Primary DNS
                     if ((string.IsNullOrEmpty(PDNS1)) && (string.IsNullOrEmpty(PDNS2)) && (string.IsNullOrEmpty(PDNS3)) && (string.IsNullOrEmpty(PDNS4)))
                     {
-                        sArr[3] = "0.0.0.0";
+                        addresses[3] = "0.0.0.0";
                     }
                     else
                     {
-                        sArr[3] = PDNS1 + "." + PDNS2 + "." + PDNS3 + "." + PDNS4;
+                        addresses[3] = PDNS1 + "." + PDNS2 + "." + PDNS3 + "." + PDNS4;
                     }
 
                     // Secondary DNS
                     if ((string.IsNullOrEmpty(SDNS1)) && (string.IsNullOrEmpty(SDNS2)) && (string.IsNullOrEmpty(SDNS3)) && (string.IsNullOrEmpty(SDNS4)))
                     {
-                        sArr[4] = "0.0.0.0";
+                        addresses[4] = "0.0.0.0";
                     }
                     else
                     {
-                        sArr[4] = SDNS1 + "." + SDNS2 + "." + SDNS3 + "." + SDNS4;
+                        addresses[4] = SDNS1 + "." + SDNS2 + "." + SDNS3 + "." + SDNS4;
                     }
 
                     // IP valid
-                    if (b && !FieldValidation.IPAdd(sArr[0], false))
+                    if (validInput && !FieldValidation.IPAdd(addresses[0], false))
                     {
                         vmd.Log.Insert(0, new LogEntry("Invalid IP address", "Red"));
-                        b = false;
+                        validInput = false;
                     }
 
                     // SM valid
-                    if (b && !FieldValidation.SubnetMask(sArr[1]))
+                    if (validInput && !FieldValidation.SubnetMask(addresses[1]))
                     {
                         vmd.Log.Insert(0, new LogEntry("Invalid subnet mask", "Red"));
-                        b = false;
+                        validInput = false;
                     }
 
                     // DG valid, may be blank
-                    if (b && !FieldValidation.IPAdd(sArr[2], true))
+                    if (validInput && !FieldValidation.IPAdd(addresses[2], true))
                     {
                         vmd.Log.Insert(0, new LogEntry("Invalid default gateway (may be blank)", "Red"));
-                        b = false;
+                        validInput = false;
                     }
 
                     // PDNS valid, may be blank
-                    if (b && !FieldValidation.IPAdd(sArr[3], true))
+                    if (validInput && !FieldValidation.IPAdd(addresses[3], true))
                     {
                         vmd.Log.Insert(0, new LogEntry("Invalid primary DNS (may be blank)", "Red"));
-                        b = false;
+                        validInput = false;
                     }
 
                     // SDNS valid, may be blank
-                    if (b && !FieldValidation.IPAdd(sArr[4], true))
+                    if (validInput && !FieldValidation.IPAdd(addresses[4], true))
                     {
                         vmd.Log.Insert(0, new LogEntry("Invalid secondary DNS (may be blank)", "Red"));
-                        b = false;
+                        validInput = false;
                     }
                 }
 
-                if (b)
+                if (validInput)
                 {
                     // Locks the button and starts the bar before the awaits; the matching true
                     // call after them restores the UI.
@@ -779,7 +779,7 @@ namespace IPDU_Config_Tool
                     vmd.Log.Insert(0, new LogEntry("Updating network settings on " + checkedDevices.First().IpAddress, "Black"));
                     if (!DhcpIsChecked)
                     {
-                        await SetStatic(checkedDevices.First(), sArr);
+                        await SetStatic(checkedDevices.First(), addresses);
                     }
                     else
                     {

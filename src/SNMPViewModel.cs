@@ -995,8 +995,8 @@ namespace IPDU_Config_Tool
                         for (int x = 0; x < ProgBarMaxTimeInSecs * 20; x++)
                         {
                             Thread.Sleep(50);
-                            float baseRestartVal = (float)x / ((float)ProgBarMaxTimeInSecs * 20);
-                            ProgBarVal = (int)(baseRestartVal * 100);
+                            float progress = (float)x / ((float)ProgBarMaxTimeInSecs * 20);
+                            ProgBarVal = (int)(progress * 100);
 
                             // Cancellation is checked once per 50 ms step, so a Cancel call takes
                             // effect within about one step. The OperationCanceledException is
@@ -1066,16 +1066,16 @@ namespace IPDU_Config_Tool
                 bool validate = true;
                 bool isHostnameError = false;
                 bool isHostname = false;
-                string messageBoxText = "";
+                string errorFieldName = "";
                 bool includeRangeMessage = false;
                 int min = 0;
                 int max = 0;
                 if (Snmpv1IsChecked)
                 {
                     // Each check runs only while validate is still true. The first field that
-                    // fails leaves its name in messageBoxText and its limits in min and max, and
+                    // fails leaves its name in errorFieldName and its limits in min and max, and
                     // the log message is built from those.
-                    if (validate) validate = FieldValidation.TextInput(CommString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Server Community String", ref messageBoxText, false, false);
+                    if (validate) validate = FieldValidation.TextInput(CommString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Server Community String", ref errorFieldName, false, false);
                 }
                 else
                 {
@@ -1087,40 +1087,40 @@ namespace IPDU_Config_Tool
                     {
                         passwordBoxes.Add(x as PasswordBox);
                     }
-                    if (validate) validate = FieldValidation.TextInput(Context, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Context", ref messageBoxText, false, false);
-                    if (validate) validate = FieldValidation.TextInput(Username, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Username", ref messageBoxText, false, false);
+                    if (validate) validate = FieldValidation.TextInput(Context, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Context", ref errorFieldName, false, false);
+                    if (validate) validate = FieldValidation.TextInput(Username, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Username", ref errorFieldName, false, false);
                     // The authentication password has a higher minimum length
                     // (SNMP_PASSWORD_MINLEN, 8) than the other strings. It is checked only when an
                     // authentication mode other than none is chosen.
-                    if (validate && AuthNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[0].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Authentication Password", ref messageBoxText, false, false);
+                    if (validate && AuthNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[0].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Authentication Password", ref errorFieldName, false, false);
                     // The encryption key is checked only when an encryption type other than none
                     // is selected.
-                    if (validate && EncNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[1].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Encryption Key", ref messageBoxText, false, false);
+                    if (validate && EncNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[1].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Encryption Key", ref errorFieldName, false, false);
                 }
                 if (TrapsEnabledIsChecked)
                 {
                     if (validate)
                     {
                         // HostnameInput uses out parameters, so it overwrites min, max and
-                        // messageBoxText instead of adding to them. isHostname is set as soon as
+                        // errorFieldName instead of adding to them. isHostname is set as soon as
                         // the primary host is checked.
-                        validate = FieldValidation.HostnameInput(TrapPrimaryHost, SNMP_STRING_MINLEN, out min, SNMP_STRING_MAXLEN, out max, "Primary Host", out messageBoxText, true, true);
+                        validate = FieldValidation.HostnameInput(TrapPrimaryHost, SNMP_STRING_MINLEN, out min, SNMP_STRING_MAXLEN, out max, "Primary Host", out errorFieldName, true, true);
                         isHostname = true;
                     }
                     if (validate)
                     {
-                        validate = FieldValidation.HostnameInput(TrapSecondaryHost, SNMP_STRING_MINLEN, out min, SNMP_STRING_MAXLEN, out max, "Secondary Host", out messageBoxText, true, true);
+                        validate = FieldValidation.HostnameInput(TrapSecondaryHost, SNMP_STRING_MINLEN, out min, SNMP_STRING_MAXLEN, out max, "Secondary Host", out errorFieldName, true, true);
                         // Only a secondary host failure sets isHostnameError. That flag picks the
                         // log message that also lists an empty value as allowed.
                         if (validate == false) { isHostnameError = true; isHostname = true; }
                     }
-                    if (validate) { isHostname = false; validate = FieldValidation.TextInput(TrapCommunityString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Traps Community String", ref messageBoxText, false, false); }
+                    if (validate) { isHostname = false; validate = FieldValidation.TextInput(TrapCommunityString, SNMP_STRING_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "SNMP Traps Community String", ref errorFieldName, false, false); }
                     if (validate)
                     {
                         // IntTextInput takes the text by ref and may rewrite it. The result is
                         // copied back into TrapHeartbeatFrequency, so the value that is posted is
                         // the one after validation. The range is 0 to 32767.
-                        string temp = TrapHeartbeatFrequency; validate = FieldValidation.IntTextInput(ref temp, TRAP_HEARTBEAT_MINVAL, ref min, TRAP_HEARTBEAT_MAXVAL, ref max, "", ref messageBoxText, false); TrapHeartbeatFrequency = temp;
+                        string temp = TrapHeartbeatFrequency; validate = FieldValidation.IntTextInput(ref temp, TRAP_HEARTBEAT_MINVAL, ref min, TRAP_HEARTBEAT_MAXVAL, ref max, "", ref errorFieldName, false); TrapHeartbeatFrequency = temp;
                         if (validate == false) { includeRangeMessage = true; }
                     }
 
@@ -1140,16 +1140,16 @@ namespace IPDU_Config_Tool
                     }
                     else if (isHostname & isHostnameError)
                     {
-                        vmd.Log.Insert(0, new LogEntry(messageBoxText + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and -. (3)Empty", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and -. (3)Empty", "Red"));
                     }
                     else if (isHostname)
                     {
-                        vmd.Log.Insert(0, new LogEntry(messageBoxText + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and -. ", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and -. ", "Red"));
 
                     }
                     else
                     {
-                        vmd.Log.Insert(0, new LogEntry(messageBoxText + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and !#$%&-.@_", "Red"));
+                        vmd.Log.Insert(0, new LogEntry(errorFieldName + " must be (1)Between " + min.ToString() + " and " + max.ToString() + " characters (2)Only contain alphanumeric and !#$%&-.@_", "Red"));
                     }
 
 

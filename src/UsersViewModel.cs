@@ -465,10 +465,10 @@ namespace IPDU_Config_Tool
                 if (ipAndStatus[1].Contains("Success"))
                 {
                     // Check the admin user community string has been updated to its specified value.
-                    string   charString = await vmd.httpController.DownloadCheckPage(firstUserCreds, ipAndStatus[0], CheckPostType.CommString);
+                    string   checkResult = await vmd.httpController.DownloadCheckPage(firstUserCreds, ipAndStatus[0], CheckPostType.CommString);
                     // The check page is read with the new admin login. Only when it does not
                     // report "Error" is the stage-two POST queued for that IP.
-                    if(charString.Contains("Error"))
+                    if(checkResult.Contains("Error"))
                     {
                         vmd.Log.Insert(0, new LogEntry($"Failed to update user settings on EWS with IP : {ipAndStatus[0]}", "Red"));
                     }
