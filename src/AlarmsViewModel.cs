@@ -813,7 +813,7 @@ namespace IPDU_Config_Tool
         public async void SubmitButtonExecute(object obj)
         {
             // Only checked devices are updated. The same settings go to all of them.
-            List<Device> selectedDevices = vmd.DeviceList.Where(i => i.IsChecked == true).ToList().ToList();
+            List<Device> selectedDevices = vmd.DeviceList.Where(i => i.IsChecked == true).ToList();
 
             // With nothing selected, the busy state is never entered, so no progress task or token
             // source is created.
@@ -1157,7 +1157,7 @@ namespace IPDU_Config_Tool
         {
             // Bytes of "username:password" for the controller to use as credentials. ASCII
             // encoding turns any non-ASCII character into '?'.
-            byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
             List<Task<string[]>> updateSettingTasks = new List<Task<string[]>>();
             // All posts are started before any is awaited, so devices are updated in parallel.
             foreach (var device in selectedDevices)

@@ -310,7 +310,7 @@ namespace IPDU_Config_Tool
                     vmd.Log.Insert(0, new LogEntry($"Updating Date and Time settings on {selectedDevices.Count()} PDU(s)", "Black"));
 
                     // Convert username and password into array of bytes used for encoding
-                    byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+                    byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
 
                     // Create POST form content.
                     List<KeyValuePair<string, string>> keyValueCGI = new List<KeyValuePair<string, string>>();

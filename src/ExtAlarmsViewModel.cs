@@ -357,7 +357,7 @@ namespace IPDU_Config_Tool
                         for (int i = 0; i < ProgBarMaxTimeInSecs * 20; i++)
                         {
                             Thread.Sleep(50);
-                            float progress = (float)i / (float)(ProgBarMaxTimeInSecs * 20);
+                            float progress = (float)i / (ProgBarMaxTimeInSecs * 20);
                             ProgBarVal = (int)(progress * 100);
 
                             // Polled once per tick, so a cancel takes effect within about 50 ms;
@@ -567,7 +567,7 @@ namespace IPDU_Config_Tool
         {
             // The ASCII bytes of "username:password" are built once and passed to every post and
             // check request.
-            byte[] asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
 
             // Post http tasks of all devices
             var updateSettingTasks = new List<Task<string[]>>();

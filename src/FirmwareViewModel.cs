@@ -367,7 +367,7 @@ namespace IPDU_Config_Tool
             uint failCount = 0;
 
             // The credentials are encoded once and shared by every upload and check in this run.
-            byte[] asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
 
             // Bounded concurrency: run up to maxConcurrency posts/checks in parallel instead of
             // one-at-a-time. Number of devices is unlikely to exceed 1-20.
@@ -613,7 +613,7 @@ namespace IPDU_Config_Tool
                 if (chunkNumber == 0)
                     filename = "c" + chunkNumber.ToString().PadLeft(4, '0') + "_" + chunkCount.ToString().PadLeft(4, '0') + ".dat";
                 else
-                    filename = "c" + chunkNumber.ToString().PadLeft(4, '0') + "_" + "" + ".dat";
+                    filename = "c" + chunkNumber.ToString().PadLeft(4, '0') + "_" + ".dat";
 
                 chunkData.Headers.Add("Content-Disposition", "form-data; name=\"\"; filename=\"" + filename + "\"");
                 chunkData.Headers.ContentType = MediaTypeHeaderValue.Parse("application/octet-stream");
@@ -669,8 +669,7 @@ namespace IPDU_Config_Tool
             {
                 new KeyValuePair<string, string>("fa", "0"),
             };
-            var content = new FormUrlEncodedContent(values);
-            return content;
+            return new FormUrlEncodedContent(values);
         }
     }
 }

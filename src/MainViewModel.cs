@@ -611,8 +611,7 @@ namespace IPDU_Config_Tool
             {
                 RaiseSubmitButtonCanExecute(false);
 
-                List<String> inputRange = new List<String>();
-                inputRange = Helpers.GetIPAddressesInRange(ip1, ip2);
+                List<String> inputRange = Helpers.GetIPAddressesInRange(ip1, ip2);
                 // The log is kept newest-first by inserting at index 0.
                 vmd.Log.Insert(0, new LogEntry("Scanning " + inputRange.Count + " addresses between " + ip1 + " and " + ip2, "Black"));
   
@@ -646,8 +645,7 @@ namespace IPDU_Config_Tool
             {
                 RaiseSubmitButtonCanExecute(false);
  
-                List<String> ipRange = new List<String>();
-                ipRange = Helpers.GetIPAddressesInCSV(ScanCsvString);
+                List<String> ipRange = Helpers.GetIPAddressesInCSV(ScanCsvString);
                 vmd.Log.Insert(0, new LogEntry("Scanning " + ipRange.Count + " addresses.", "Black"));
   
                 ScanProcessed = 0;

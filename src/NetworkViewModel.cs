@@ -642,11 +642,8 @@ namespace IPDU_Config_Tool
                     // reset with an old value.
                     progBarTask.Wait();
                 }
-                catch (AggregateException e)
+                catch (AggregateException)
                 {
-                    foreach (var v in e.InnerExceptions)
-                    {
-                    }
                 }
                 finally
                 {
@@ -803,7 +800,7 @@ namespace IPDU_Config_Tool
 
             // user:password bytes for the HTTP controller to use as credentials; the password is
             // read from the live password box on each request.
-            byte[] credentialBytes = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] credentialBytes = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
             FormUrlEncodedContent form = new FormUrlEncodedContent(new[]
             {
                 new KeyValuePair<string, string>("na", Hostname),
@@ -873,7 +870,7 @@ namespace IPDU_Config_Tool
         {
             string serial = d.Serial;
 
-            byte[] credentialBytes = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] credentialBytes = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
             FormUrlEncodedContent form = new FormUrlEncodedContent(new[]
             {
                 new KeyValuePair<string, string>("na", Hostname),

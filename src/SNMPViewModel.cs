@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -7,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows;
 using System;
-using System.Windows.Media.Animation;
 using System.Threading;
 
 namespace IPDU_Config_Tool
@@ -995,7 +993,7 @@ namespace IPDU_Config_Tool
                         for (int x = 0; x < ProgBarMaxTimeInSecs * 20; x++)
                         {
                             Thread.Sleep(50);
-                            float progress = (float)x / ((float)ProgBarMaxTimeInSecs * 20);
+                            float progress = (float)x / (ProgBarMaxTimeInSecs * 20);
                             ProgBarVal = (int)(progress * 100);
 
                             // Cancellation is checked once per 50 ms step, so a Cancel call takes
@@ -1092,10 +1090,10 @@ namespace IPDU_Config_Tool
                     // The authentication password has a higher minimum length
                     // (SNMP_PASSWORD_MINLEN, 8) than the other strings. It is checked only when an
                     // authentication mode other than none is chosen.
-                    if (validate && AuthNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[0].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Authentication Password", ref errorFieldName, false, false);
+                    if (validate && AuthNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[0].Password, SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Authentication Password", ref errorFieldName, false, false);
                     // The encryption key is checked only when an encryption type other than none
                     // is selected.
-                    if (validate && EncNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[1].Password.ToString(), SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Encryption Key", ref errorFieldName, false, false);
+                    if (validate && EncNoneIsChecked == false) validate = FieldValidation.TextInput(passwordBoxes[1].Password, SNMP_PASSWORD_MINLEN, ref min, SNMP_STRING_MAXLEN, ref max, "Encryption Key", ref errorFieldName, false, false);
                 }
                 if (TrapsEnabledIsChecked)
                 {
@@ -1185,11 +1183,11 @@ namespace IPDU_Config_Tool
         /// verifies each device by comparing the read-back with the sent community string or
         /// context, and logs one line per device.
         /// </summary>
-        private async System.Threading.Tasks.Task SetSNMP(List<Device> selectedDevices)
+        private async Task SetSNMP(List<Device> selectedDevices)
         {
             // The credentials are encoded as ASCII "user:password" bytes. Characters outside ASCII
             // become '?', so such a username or password would reach the device changed.
-            var asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            var asciicreds = Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
             string verifyCommStr;
             // verifyCommStr holds the value expected back from the device: the community string
             // for v1, the context for v3. It is later compared to the read-back with exact ordinal
@@ -1228,7 +1226,7 @@ namespace IPDU_Config_Tool
                     {
                         values.Add(new KeyValuePair<string, string>("s1e", "2"));
                     }
-                    values.Add(new KeyValuePair<string, string>("s1f", passwordBoxes[0].Password.ToString()));
+                    values.Add(new KeyValuePair<string, string>("s1f", passwordBoxes[0].Password));
                     if (EncNoneIsChecked == false)
                     {
                         
@@ -1243,7 +1241,7 @@ namespace IPDU_Config_Tool
                         {
                             values.Add(new KeyValuePair<string, string>("s1g", "2"));
                         }
-                        values.Add(new KeyValuePair<string, string>("s1h", passwordBoxes[1].Password.ToString()));
+                        values.Add(new KeyValuePair<string, string>("s1h", passwordBoxes[1].Password));
                     }
                 }
             }

@@ -335,7 +335,7 @@ namespace IPDU_Config_Tool
                             // only that field in the log.
                             break;
                         }
-                        if (!FieldValidation.TextInput(passwordBoxes[userNum].Password.ToString(), 4, 16, $"Password {userNum + 1}", ref errorInputType, false, false))
+                        if (!FieldValidation.TextInput(passwordBoxes[userNum].Password, 4, 16, $"Password {userNum + 1}", ref errorInputType, false, false))
                         {
                             isValid = false;
                             break;
@@ -347,7 +347,7 @@ namespace IPDU_Config_Tool
                 if (isValid == false)
                 {
                     vmd.Log.Insert(0, new LogEntry($"{errorInputType} must be " +
-                     $"(1)Between {4} and {16} characters " +
+                     $"(1)Between 4 and 16 characters " +
                      $"(2)Only contain alphanumeric and !#$%&-.@_",
                      "Red"));
                 }
@@ -372,7 +372,7 @@ namespace IPDU_Config_Tool
                         // username changes are handled server side.
                         new KeyValuePair<string, string>("ua0", "1"), // Enable
                         new KeyValuePair<string, string>("ua1", Username[0]), // Username
-                        new KeyValuePair<string, string>("ua2", passwordBoxes[0].Password.ToString()), // Password
+                        new KeyValuePair<string, string>("ua2", passwordBoxes[0].Password), // Password
                         new KeyValuePair<string, string>("ua34", "1") // Admin is a fixed value for 'admin'
                     });
 
@@ -388,7 +388,7 @@ namespace IPDU_Config_Tool
                             // suffix 0 is enable, 1 is name, 2 is password and 34 is access level.
                             keyValueRestOfUsers.Add(new KeyValuePair<string, string>($"u{(char)(i + 97)}0", (UserEnabled[i] ? "1" : "0"))); // username changes are handled server side..
                             keyValueRestOfUsers.Add(new KeyValuePair<string, string>($"u{(char)(i + 97)}1", Username[i])); // Username
-                            keyValueRestOfUsers.Add(new KeyValuePair<string, string>($"u{(char)(i + 97)}2", passwordBoxes[i].Password.ToString())); // Password
+                            keyValueRestOfUsers.Add(new KeyValuePair<string, string>($"u{(char)(i + 97)}2", passwordBoxes[i].Password)); // Password
                             // Access level codes sent to the unit: Admin is 1, PowerUser is 2 and
                             // User is 0.
                             if (AdminRadio[i] == true)
@@ -432,11 +432,11 @@ namespace IPDU_Config_Tool
         private async Task SetUsers(List<Device> selectedDevices, FormUrlEncodedContent firstUser, FormUrlEncodedContent restOfUsers)
         {
             // Convert username and password into array of bytes used for encoding
-            byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password.ToString());
+            byte[] asciicreds = System.Text.Encoding.ASCII.GetBytes(vmd.Creds.Username + ":" + vmd.Creds.Passwordbox.Password);
             // These are the admin credentials entered on this page. The second POST and the check
             // page use them, so the admin change must be applied before the rest of the users can
             // be written.
-            byte[] firstUserCreds = System.Text.Encoding.ASCII.GetBytes(Username[0] + ":" + passwordBoxes[0].Password.ToString());
+            byte[] firstUserCreds = System.Text.Encoding.ASCII.GetBytes(Username[0] + ":" + passwordBoxes[0].Password);
 
             // Create a list of async tasks.  Each time we create one request.
             List<Task<string[]>> updateFirstTasks = new List<Task<string[]>>();
