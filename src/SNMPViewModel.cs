@@ -52,7 +52,7 @@ namespace IPDU_Config_Tool
             AuthPwdIsEnabled = false;
             EncTypeOpacity = 0.5;
             EncNoneIsChecked = true;
-            EncNoneIsEnabled = EncDESIsEnabled = EncAESIsEnabled = EnKeyIsEnabled = false;
+            EncNoneIsEnabled = EncDESIsEnabled = EncAESIsEnabled = EncKeyIsEnabled = false;
             EncKeyOpacity = 0.5;
             passwordBoxes = new List<PasswordBox>();
             snmpSubmitButtonCanExecute = true;
@@ -301,7 +301,7 @@ namespace IPDU_Config_Tool
             EncAESIsChecked = false;
             //disable key password
             EncKeyOpacity = 0.5;
-            EnKeyIsEnabled = false;
+            EncKeyIsEnabled = false;
 
         }
 
@@ -482,7 +482,7 @@ namespace IPDU_Config_Tool
         {
             //disables key
             EncKeyOpacity = 0.5;
-            EnKeyIsEnabled = false;
+            EncKeyIsEnabled = false;
         }
 
         bool _encNoneIsEnabled;
@@ -536,7 +536,7 @@ namespace IPDU_Config_Tool
         {
             //enables key
             EncKeyOpacity = 1;
-            EnKeyIsEnabled = true;
+            EncKeyIsEnabled = true;
         }
 
         bool _encDESIsEnabled;
@@ -590,7 +590,7 @@ namespace IPDU_Config_Tool
         {
             //enables key
             EncKeyOpacity = 1;
-            EnKeyIsEnabled = true;
+            EncKeyIsEnabled = true;
         }
         bool _encAESIsEnabled;
         public bool EncAESIsEnabled
@@ -636,7 +636,7 @@ namespace IPDU_Config_Tool
         
 
         bool _encKeyIsEnabled;
-        public bool EnKeyIsEnabled
+        public bool EncKeyIsEnabled
         {
             get { return _encKeyIsEnabled; }
             set
@@ -644,7 +644,7 @@ namespace IPDU_Config_Tool
                 if (_encKeyIsEnabled != value)
                 {
                     _encKeyIsEnabled = value;
-                    OnPropertyChanged("EnKeyIsEnabled");
+                    OnPropertyChanged("EncKeyIsEnabled");
                 }
             }
         }
